@@ -1,11 +1,18 @@
 using System;
-using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
 
 namespace DriverInstaller
 {
-    // Temporary shell until its issue lands.
     public static class Shortcuts
     {
-        public static void Ensure() { throw new NotImplementedException(); }
+        // An internet shortcut, since .lnk files need COM.
+        public static void Ensure()
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "EvneLin Driver Installer.url");
+            if (File.Exists(path)) return;
+            string exe = Assembly.GetExecutingAssembly().Location;
+            File.WriteAllText(path, "[InternetShortcut]\r\nURL=" + new Uri(exe).AbsoluteUri + "\r\nIconFile=" + exe + "\r\nIconIndex=0\r\n");
+        }
     }
 }
