@@ -17,45 +17,26 @@ namespace DriverInstaller
         {
             string path = Path.Combine(Root, "catalog.txt");
             if (!string.IsNullOrEmpty(Url))
-            {
                 try { Download("catalog.txt", path); }
                 catch (Exception ex) { Log.Write("cloud.log", "catalog download failed, local copy used: " + ex.Message); }
-            }
             List<Item> items = new List<Item>();
             if (!File.Exists(path)) { Log.Write("cloud.log", "catalog missing: " + path); return items; }
-            foreach (string raw in File.ReadAllLines(path, Encoding.UTF8))
+            foreach (string line in File.ReadAllLines(path, Encoding.UTF8).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#")))
             {
-                string line = raw.Trim();
-                if (line.Length == 0 || line.StartsWith("#")) continue;
-                bool excluded = line.StartsWith("-");
-                string[] f = (excluded ? line.Substring(1) : line).Split('|');
+                string[] f = (line.StartsWith("-") ? line.Substring(1) : line).Split('|');
                 int bits;
                 long size;
-                if (f.Length < 5 || !int.TryParse(f[3], out bits) || !long.TryParse(f[4], out size))
-                {
-                    Log.Write("cloud.log", "catalog line skipped: " + line);
-                    continue;
-                }
-                Item it = new Item { Category = f[0], Friendly = f[1], FileName = f[2], Bits = bits, Size = size, Excluded = excluded,
-                    ArchOk = bits == 0 || bits == (os64 ? 64 : 32), Kind = Path.GetExtension(f[2]).TrimStart('.').ToLowerInvariant() };
-                string p = Path.Combine(Root, it.FileName);
-                if (it.Kind == "inf")
-                {
-                    it.Exe = it.FallbackExe = "pnputil";
-                    it.Args = "/add-driver \"" + p + "\" /install";
-                    it.FallbackArgs = "-i -a \"" + p + "\"";
-                }
-                else if (it.Kind == "msi") { it.Exe = "msiexec"; it.Args = "/i \"" + p + "\" /qn /norestart"; }
-                else { it.Exe = p; it.Args = f.Length > 5 ? f[5] : ""; }
+                if (f.Length < 5 || !int.TryParse(f[3], out bits) || !long.TryParse(f[4], out size)) { Log.Write("cloud.log", "catalog line skipped: " + line); continue; }
+                string p = Path.Combine(Root, f[2]), kind = Path.GetExtension(p).TrimStart('.').ToLowerInvariant();
+                Item it = new Item { Category = f[0], Friendly = f[1], FileName = f[2], Kind = kind, Bits = bits, Size = size,
+                    Excluded = line.StartsWith("-"), ArchOk = bits == 0 || bits == (os64 ? 64 : 32), Exe = p, Args = f.Length > 5 ? f[5] : "" };
+                if (kind == "msi") { it.Exe = "msiexec"; it.Args = "/i \"" + p + "\" /qn /norestart"; }
+                if (kind == "inf") { it.Exe = it.FallbackExe = "pnputil"; it.Args = "/add-driver \"" + p + "\" /install"; it.FallbackArgs = "-i -a \"" + p + "\""; }
                 items.Add(it);
             }
-            // The first item of a row that suits this OS shows the row and lists its siblings.
-            foreach (IGrouping<string, Item> row in items.GroupBy(i => i.Category + "|" + i.Friendly, StringComparer.OrdinalIgnoreCase))
+            foreach (List<Item> variants in items.GroupBy(i => i.Category + "|" + i.Friendly, StringComparer.OrdinalIgnoreCase).Select(g => g.Where(i => i.ArchOk).ToList()))
             {
-                List<Item> variants = row.Where(i => i.ArchOk).ToList();
-                if (variants.Count == 0) continue;
-                variants[0].Visible = true;
-                variants[0].Variants = variants;
+                if (variants.Count > 0) { variants[0].Visible = true; variants[0].Variants = variants; }
             }
             return items;
         }
@@ -70,14 +51,13 @@ namespace DriverInstaller
             return path;
         }
 
-        // Reads the whole file first, so a failed download leaves the old copy in place.
+        // The whole file is read first, so a failed download leaves the old copy in place.
         private static void Download(string name, string path)
         {
-            byte[] data;
-            using (WebClient web = new WebClient()) data = web.DownloadData(Url + name);
+            byte[] data = new WebClient().DownloadData(Url + name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllBytes(path, data);
-            Log.Write("cloud.log", "downloaded " + Url + name + " (" + data.Length + " bytes)");
+            Log.Write("cloud.log", "downloaded " + Url + name);
         }
     }
 }

@@ -25,7 +25,6 @@ namespace DriverInstaller
             return sb.ToString();
         }
 
-        // The --only filter, shared by the self-test and the window: null keeps every item.
         public static bool Matches(Item it, string only)
         {
             return only == null || it.Friendly.IndexOf(only, StringComparison.OrdinalIgnoreCase) >= 0 || it.FileName.IndexOf(only, StringComparison.OrdinalIgnoreCase) >= 0;

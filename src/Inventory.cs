@@ -12,17 +12,17 @@ namespace DriverInstaller
         public static Dictionary<string, string> DriverStore()
         {
             StringBuilder output = new StringBuilder();
-            int code = Runner.Run("pnputil", "/enum-drivers", output);
             // Windows 7's pnputil only knows -e.
+            int code = Runner.Run("pnputil", "/enum-drivers", output);
             if (code != 0) code = Runner.Run("pnputil", "-e", output.Clear());
-            if (code != 0) throw new InvalidOperationException("pnputil -e: код " + code);
-            // Labels are in the user's language, so lines are told apart by their values.
+            if (code != 0) throw new InvalidOperationException("pnputil -e: " + code);
+            // Labels are localized: go by values.
             Dictionary<string, string> store = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             string published = null;
-            foreach (string line in output.ToString().Split('\n'))
+            foreach (string line in output.ToString().Split('\n').Where(l => l.Contains(":")))
             {
                 string value = line.Substring(line.IndexOf(':') + 1).Trim();
-                if (line.IndexOf(':') < 0 || !value.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)) continue;
+                if (!value.EndsWith(".inf", StringComparison.OrdinalIgnoreCase)) continue;
                 if (value.StartsWith("oem", StringComparison.OrdinalIgnoreCase)) published = value;
                 else if (published != null) store[published] = value;
             }
@@ -31,20 +31,12 @@ namespace DriverInstaller
 
         public static string UninstallString(string friendly)
         {
-            foreach (string path in new[] { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall" })
+            string[] roots = { @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall" };
+            foreach (RegistryKey entry in roots.Select(Registry.LocalMachine.OpenSubKey).Where(k => k != null).SelectMany(k => k.GetSubKeyNames().Select(k.OpenSubKey)))
             {
-                using (RegistryKey root = Registry.LocalMachine.OpenSubKey(path))
-                {
-                    foreach (string name in root == null ? new string[0] : root.GetSubKeyNames())
-                    {
-                        using (RegistryKey entry = root.OpenSubKey(name))
-                        {
-                            string display = entry == null ? null : entry.GetValue("DisplayName") as string;
-                            if (display != null && display.IndexOf(friendly, StringComparison.OrdinalIgnoreCase) >= 0)
-                                return (entry.GetValue("QuietUninstallString") ?? entry.GetValue("UninstallString")) as string;
-                        }
-                    }
-                }
+                using (entry)
+                    if (((entry.GetValue("DisplayName") as string) ?? "").IndexOf(friendly, StringComparison.OrdinalIgnoreCase) >= 0)
+                        return (entry.GetValue("QuietUninstallString") ?? entry.GetValue("UninstallString")) as string;
             }
             return null;
         }
@@ -57,17 +49,18 @@ namespace DriverInstaller
         public static string BuildScanTable(List<Item> items)
         {
             Dictionary<string, string> store = null;
-            string error = null;
+            StringBuilder sb = new StringBuilder();
             try { store = DriverStore(); }
-            catch (Exception ex) { error = ex.Message; }
-            List<Item> rows = items.Where(i => i.Visible).SelectMany(i => i.Variants ?? new List<Item> { i }).ToList();
-            List<string> states = rows.Select(i => i.Kind == "inf" && store == null ? "?" : IsInstalled(i, store) ? "установлен" : "нет").ToList();
-            StringBuilder sb = new StringBuilder("SCAN " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\n");
-            sb.AppendLine("installed=" + states.Count(s => s == "установлен") + " missing=" + states.Count(s => s == "нет"));
-            if (error != null) sb.AppendLine("# хранилище драйверов не прочитано: " + error);
-            for (int k = 0; k < rows.Count; k++)
-                sb.AppendLine(states[k].PadRight(10) + " [" + rows[k].Category + "] " + rows[k].Friendly + " | " + rows[k].FileName);
-            return sb.ToString();
+            catch (Exception ex) { sb.AppendLine("# хранилище драйверов не прочитано: " + ex.Message); }
+            int installed = 0, missing = 0;
+            foreach (Item it in items.Where(i => i.Visible).SelectMany(i => i.Variants ?? new List<Item> { i }))
+            {
+                string state = it.Kind == "inf" && store == null ? "?" : IsInstalled(it, store) ? "установлен" : "нет";
+                if (state == "нет") missing++;
+                else if (state != "?") installed++;
+                sb.AppendLine(state.PadRight(10) + " [" + it.Category + "] " + it.Friendly + " | " + it.FileName);
+            }
+            return "SCAN " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "\ninstalled=" + installed + " missing=" + missing + "\n" + sb;
         }
     }
 }

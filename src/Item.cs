@@ -2,7 +2,6 @@ using System.Collections.Generic;
 
 namespace DriverInstaller
 {
-    // One catalog line; items with the same Category and Friendly form one row.
     public class Item
     {
         public string Category, Friendly, FileName, Kind, Exe, Args, FallbackExe, FallbackArgs;

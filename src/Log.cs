@@ -10,15 +10,11 @@ namespace DriverInstaller
 
         public static void Write(string file, string line)
         {
-            try
+            lock (Lock)
             {
-                lock (Lock)
-                {
-                    Directory.CreateDirectory(Dir);
-                    File.AppendAllText(Path.Combine(Dir, file), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line + Environment.NewLine);
-                }
+                try { Directory.CreateDirectory(Dir); File.AppendAllText(Path.Combine(Dir, file), DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line + Environment.NewLine); }
+                catch { }
             }
-            catch { }
         }
     }
 }

@@ -7,11 +7,7 @@ namespace DriverInstaller
     {
         public static bool IsArm64
         {
-            get
-            {
-                string arch = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ?? Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
-                return string.Equals(arch, "ARM64", StringComparison.OrdinalIgnoreCase);
-            }
+            get { return "ARM64".Equals(Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432") ?? Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE"), StringComparison.OrdinalIgnoreCase); }
         }
 
         public static bool IsAdmin()

@@ -20,8 +20,7 @@ namespace DriverInstaller
 
         public static int Run(string exe, string args, StringBuilder output = null)
         {
-            ProcessStartInfo start = new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true };
-            using (Process p = Process.Start(start))
+            using (Process p = Process.Start(new ProcessStartInfo(exe, args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true }))
             {
                 string text = p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
@@ -39,22 +38,17 @@ namespace DriverInstaller
         public static int Install(Item it)
         {
             try { CloudCatalog.Fetch(it); }
-            catch (Exception ex)
-            {
-                Log.Write("install.log", "fetch " + it.FileName + ": " + ex.Message);
-                return -1;
-            }
+            catch (Exception ex) { Log.Write("install.log", "fetch " + it.FileName + ": " + ex.Message); return -1; }
             int code = Exec(it.Exe, it.Args);
-            if (!Ok(code) && !string.IsNullOrEmpty(it.FallbackExe)) code = Exec(it.FallbackExe, it.FallbackArgs);
-            return code;
+            return Ok(code) || it.FallbackExe == null ? code : Exec(it.FallbackExe, it.FallbackArgs);
         }
 
-        // A program that cannot start counts as -1.
+        // Logged; a program that cannot start counts as -1.
         private static int Exec(string exe, string args)
         {
-            int code;
+            int code = -1;
             try { code = Run(exe, args); }
-            catch (Exception ex) { Log.Write("install.log", exe + " " + args + ": " + ex.Message); return -1; }
+            catch (Exception ex) { Log.Write("install.log", exe + ": " + ex.Message); }
             Log.Write("install.log", exe + " " + args + " -> " + code);
             return code;
         }
@@ -64,15 +58,11 @@ namespace DriverInstaller
             Plan plan = new Plan { Item = it };
             if (it.Kind == "inf")
             {
-                // Every variant of the row, so a sibling installed earlier is removed too.
-                List<string> names = AllItems.Where(i => string.Equals(i.Category, it.Category, StringComparison.OrdinalIgnoreCase)
-                    && string.Equals(i.Friendly, it.Friendly, StringComparison.OrdinalIgnoreCase)).Concat(new[] { it })
-                    .Select(i => Path.GetFileName(i.FileName)).ToList();
-                foreach (KeyValuePair<string, string> entry in Inventory.DriverStore())
-                {
-                    if (names.Contains(entry.Value, StringComparer.OrdinalIgnoreCase))
-                        plan.Steps.Add(new[] { "pnputil", PlanLegacy ? "-f -d " + entry.Key : "/delete-driver " + entry.Key + " /uninstall /force" });
-                }
+                // The whole row's files, so a sibling variant installed earlier goes too.
+                List<string> names = AllItems.Where(i => string.Equals(i.Category + "|" + i.Friendly, it.Category + "|" + it.Friendly, StringComparison.OrdinalIgnoreCase))
+                    .Concat(new[] { it }).Select(i => Path.GetFileName(i.FileName)).ToList();
+                foreach (KeyValuePair<string, string> entry in Inventory.DriverStore().Where(e => names.Contains(e.Value, StringComparer.OrdinalIgnoreCase)))
+                    plan.Steps.Add(new[] { "pnputil", PlanLegacy ? "-f -d " + entry.Key : "/delete-driver " + entry.Key + " /uninstall /force" });
             }
             else if (it.Kind == "msi")
                 plan.Steps.Add(new[] { "msiexec", "/x \"" + Path.Combine(CloudCatalog.Root, it.FileName) + "\" /qn /norestart" });
@@ -89,21 +79,15 @@ namespace DriverInstaller
 
         public static string DescribePlan(Plan plan)
         {
-            StringBuilder sb = new StringBuilder(plan.Item.FileName + " (" + plan.Item.Friendly + ")");
-            foreach (string[] step in plan.Steps) sb.Append("\n  " + step[0] + " " + step[1]);
-            if (plan.Steps.Count == 0) sb.Append("\n  установленного не найдено, удалять нечего");
-            return sb.ToString();
+            return plan.Item.FileName + " (" + plan.Item.Friendly + ")"
+                + (plan.Steps.Count == 0 ? "\n  установленного не найдено" : string.Concat(plan.Steps.Select(s => "\n  " + s[0] + " " + s[1])));
         }
 
         public static bool Uninstall(Item it)
         {
             Plan plan;
             try { plan = PlanUninstall(it); }
-            catch (Exception ex)
-            {
-                Log.Write("install.log", "uninstall plan " + it.FileName + ": " + ex.Message);
-                return false;
-            }
+            catch (Exception ex) { Log.Write("install.log", "uninstall " + it.FileName + ": " + ex.Message); return false; }
             bool ok = true;
             foreach (string[] step in plan.Steps) ok &= Ok(Exec(step[0], step[1]));
             return ok;

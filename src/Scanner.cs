@@ -29,9 +29,7 @@ namespace DriverInstaller
                 FileInfo file = new FileInfo(Path.Combine(sourceDir, it.FileName));
                 string state = !file.Exists ? "MISSING" : file.Length != it.Size ? "SIZE " + file.Length + "/" + it.Size : "OK";
                 if (state == "OK") ok++;
-                else if (file.Exists) wrong++;
-                else missing++;
-                if (state != "OK") download += it.Size;
+                else { download += it.Size; if (file.Exists) wrong++; else missing++; }
                 sb.AppendLine(state + " | " + it.Friendly + " | " + it.FileName + " | " + Size(it.Size));
             }
             sb.AppendLine("ok=" + ok + " missing=" + missing + " size-mismatch=" + wrong + " to-download=" + Size(download));

@@ -6,7 +6,6 @@ namespace DriverInstaller
 {
     public static class Shortcuts
     {
-        // An internet shortcut, since .lnk files need COM.
         public static void Ensure()
         {
             string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "EvneLin Driver Installer.url");
