@@ -41,9 +41,10 @@ namespace DriverInstaller
             return null;
         }
 
+        // A null store is read here, and only for inf items.
         public static bool IsInstalled(Item it, Dictionary<string, string> store)
         {
-            return it.Kind == "inf" ? store.Values.Contains(Path.GetFileName(it.FileName), StringComparer.OrdinalIgnoreCase) : UninstallString(it.Friendly) != null;
+            return it.Kind == "inf" ? (store ?? DriverStore()).Values.Contains(Path.GetFileName(it.FileName), StringComparer.OrdinalIgnoreCase) : UninstallString(it.Friendly) != null;
         }
 
         public static string BuildScanTable(List<Item> items)

@@ -43,8 +43,9 @@ namespace DriverInstaller
 
         private void OnInstall(object sender, RoutedEventArgs e)
         {
-            if (Chosen().Count == 0) Ask("Ничего не выбрано.", MessageBoxButton.OK);
-            else Pass(Chosen(), false, true);
+            List<Item> chosen = Chosen();
+            if (chosen.Count == 0) Ask("Ничего не выбрано.", MessageBoxButton.OK);
+            else Pass(chosen, false, true);
         }
 
         private void OnUninstall(object sender, RoutedEventArgs e)

@@ -34,7 +34,7 @@ namespace DriverInstaller
                 {
                     int code = Runner.Install(it);
                     bool ok = false;
-                    try { ok = Runner.Ok(code) && Inventory.IsInstalled(it, Inventory.DriverStore()); } catch { }
+                    try { ok = Runner.Ok(code) && Inventory.IsInstalled(it, null); } catch { }
                     if (ok) passed++; else failed++;
                     Say("selftest.log", c + (ok ? " OK " : " FAIL ") + it.Friendly + " code=" + code);
                 }

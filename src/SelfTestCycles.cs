@@ -20,13 +20,13 @@ namespace DriverInstaller
             {
                 try
                 {
-                    if (!Force && Inventory.IsInstalled(it, Inventory.DriverStore()))
+                    if (!Force && Inventory.IsInstalled(it, null))
                         say("SKIP " + it.FileName + ": уже установлен, запустите с --force");
                     else for (int c = 1; c <= cycles; c++)
                     {
-                        bool installed = Runner.Ok(Runner.Install(it)) && Inventory.IsInstalled(it, Inventory.DriverStore());
+                        bool installed = Runner.Ok(Runner.Install(it)) && Inventory.IsInstalled(it, null);
                         say(c + (installed ? " install OK " : " install FAIL ") + it.FileName);
-                        bool removed = Runner.Uninstall(it) && !Inventory.IsInstalled(it, Inventory.DriverStore());
+                        bool removed = Runner.Uninstall(it) && !Inventory.IsInstalled(it, null);
                         say(c + (removed ? " uninstall OK " : " uninstall FAIL ") + it.FileName);
                         if (!installed || !removed) failed++;
                     }
