@@ -17,6 +17,7 @@ namespace DriverInstaller
         /// written back only if _volumeSaved is set.
         /// </summary>
         private uint _savedVolume = 0xFFFFFFFF;
+        private int _savedBeep = 1;
 
         // A missing Apps\.Default scheme key is logged and skipped.
         public static AudioMute Begin()
@@ -35,7 +36,7 @@ namespace DriverInstaller
             try
             {
                 MuteScheme();
-                try { SystemParametersInfo(SPI_SETBEEP, 0, IntPtr.Zero, 0); }
+                try { SystemParametersInfo(SPI_GETBEEP, 0, ref _savedBeep, 0); SystemParametersInfo(SPI_SETBEEP, 0, IntPtr.Zero, 0); }
                 catch (Exception ex) { Log.Write("install.log", "SPI_SETBEEP: " + ex.Message); }
                 // The volume is zeroed only after the current value was read, so Restore never
                 // writes back an unknown level.
@@ -76,7 +77,6 @@ namespace DriverInstaller
                     }
                 }
             }
-            try { SystemParametersInfo(SPI_SETDESKWALLPAPER, 0, IntPtr.Zero, SPIF_SENDCHANGE); } catch { }
         }
 
         private static RegistryKey CreateSub(RegistryKey parent, string path)
@@ -109,8 +109,8 @@ namespace DriverInstaller
                 }
                 catch (Exception ex) { Log.Write("install.log", "audio restore " + kv.Key + ": " + ex.Message); }
             }
-            // The beep is always switched back on, whatever its state before muting.
-            try { SystemParametersInfo(SPI_SETBEEP, 1, IntPtr.Zero, SPIF_SENDCHANGE); } catch { }
+            // The beep goes back to the state read before muting (on if it could not be read).
+            try { SystemParametersInfo(SPI_SETBEEP, (uint)_savedBeep, IntPtr.Zero, SPIF_SENDCHANGE); } catch { }
             if (_volumeSaved) try { waveOutSetVolume(IntPtr.Zero, _savedVolume); } catch { }
             Log.Write("install.log", "audio restored");
         }
@@ -127,10 +127,11 @@ namespace DriverInstaller
             "SystemQuestion", "CriticalBatteryAlarm", "LowBatteryAlarm"
         };
         private static readonly string[] Suffixes = { ".Current", ".Default" };
-        private const uint SPI_SETBEEP = 2, SPI_SETDESKWALLPAPER = 20, SPIF_SENDCHANGE = 2;
+        private const uint SPI_GETBEEP = 1, SPI_SETBEEP = 2, SPIF_SENDCHANGE = 2;
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, IntPtr pvParam, uint fWinIni);
+        [DllImport("user32.dll")] private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, ref int pvParam, uint fWinIni);
         [DllImport("winmm.dll")] private static extern int waveOutGetVolume(IntPtr hwo, out uint dwVolume);
         [DllImport("winmm.dll")] private static extern int waveOutSetVolume(IntPtr hwo, uint dwVolume);
     }
