@@ -236,8 +236,7 @@ namespace DriverInstaller
                 }
                 // An unparsable or non-positive --cycles value runs one cycle.
                 if (cycles < 1) cycles = 1;
-                int code = SelfTest.RunCycles(SourceDir, Os64, cycles);
-                Shutdown(code);
+                Shutdown(SelfTest.RunCycles(SourceDir, Os64, cycles));
                 return;
             }
 
