@@ -17,7 +17,7 @@ namespace DriverInstaller
         /// written back only if _volumeSaved is set.
         /// </summary>
         private uint _savedVolume = 0xFFFFFFFF;
-        private int _savedBeep = 1;
+        private uint _savedBeep = 1;
 
         // A missing Apps\.Default scheme key is logged and skipped.
         public static AudioMute Begin()
@@ -110,7 +110,7 @@ namespace DriverInstaller
                 catch (Exception ex) { Log.Write("install.log", "audio restore " + kv.Key + ": " + ex.Message); }
             }
             // The beep goes back to the state read before muting (on if it could not be read).
-            try { SystemParametersInfo(SPI_SETBEEP, (uint)_savedBeep, IntPtr.Zero, SPIF_SENDCHANGE); } catch { }
+            try { SystemParametersInfo(SPI_SETBEEP, _savedBeep, IntPtr.Zero, SPIF_SENDCHANGE); } catch { }
             if (_volumeSaved) try { waveOutSetVolume(IntPtr.Zero, _savedVolume); } catch { }
             Log.Write("install.log", "audio restored");
         }
@@ -131,7 +131,7 @@ namespace DriverInstaller
 
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, IntPtr pvParam, uint fWinIni);
-        [DllImport("user32.dll")] private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, ref int pvParam, uint fWinIni);
+        [DllImport("user32.dll")] private static extern bool SystemParametersInfo(uint uiAction, uint uiParam, ref uint pvParam, uint fWinIni);
         [DllImport("winmm.dll")] private static extern int waveOutGetVolume(IntPtr hwo, out uint dwVolume);
         [DllImport("winmm.dll")] private static extern int waveOutSetVolume(IntPtr hwo, uint dwVolume);
     }
